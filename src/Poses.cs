@@ -42,5 +42,11 @@ namespace NekoSaver
         public const int N = 29;    // count
     }
 
+    internal static class Poses
+    {
+        public static readonly float[] Walk = new float[P.N], Watch = new float[P.N], Sit = new float[P.N],
+            Groom = new float[P.N], Yawn = new float[P.N], Stretch = new float[P.N], Sleep = new float[P.N];
+    }
+
     internal enum Episode { Idle, KeyWalk, SitBlock, CursorPlay, SleepKeys }
 }
