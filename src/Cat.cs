@@ -65,7 +65,7 @@ namespace NekoSaver
                 GraphicsState zs = g.Save();
                 g.TranslateTransform(X + Dir * (p[P.HX] + 10 + k * 24) * s, Y + (p[P.HY] - p[P.HR] - 8 - k * 40) * s);
                 g.ScaleTransform(s * (0.6f + k * 0.6f), s * (0.6f + k * 0.6f));
-                using (SolidBrush zb = new SolidBrush(Color.FromArgb((int)(255 * (1 - k)), 235, 240, 255)))
+                using (SolidBrush zb = new SolidBrush(Color.FromArgb((int)(255 * (1 - k)), 120, 140, 210)))
                     g.DrawString("Z", f, zb, 0, 0);
                 g.Restore(zs);
             }
