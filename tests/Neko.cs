@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]   // 設定（レジストリ）と画面を共有するため
+
 namespace NekoSaver.Tests
 {
     /// <summary>組み立てた NekoSaver.exe を mono で起こし、終わるまで待つ。</summary>
@@ -9,10 +11,14 @@ namespace NekoSaver.Tests
     {
         public static string Exe { get { return typeof(Settings).Assembly.Location; } }
 
+        public static Process Start(string file, string args)
+        {
+            return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false });
+        }
+
         public static int Run(string args, int timeoutMs = 120000)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args) { UseShellExecute = false };
-            using (Process p = Process.Start(psi))
+            using (Process p = Start("mono", "\"" + Exe + "\" " + args))
             {
                 if (!p.WaitForExit(timeoutMs)) { p.Kill(); return -1; }
                 return p.ExitCode;
