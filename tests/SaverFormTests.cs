@@ -25,14 +25,16 @@ namespace NekoSaver.Tests
             }
         }
 
-        [Fact]
-        public void TheSaverIn2DEndsOnAKey()
+        [Theory]
+        [InlineData(0)]   // 3D版がこの exe の隣に無いので 2D版になる
+        [InlineData(1)]
+        public void TheSaverIn2DEndsOnAKey(int mode)
         {
             Settings original = Settings.Load();
             bool existed = Settings.KeyExists();
             try
             {
-                new Settings { Mode = 1 }.Save();
+                new Settings { Mode = mode }.Save();
                 using (Process p = Neko.Start("mono", "\"" + Neko.Exe + "\" /s"))
                 {
                     Assert.False(p.WaitForExit(6000));
