@@ -101,7 +101,7 @@ namespace NekoSaver
                 lastEp = ep; ep = Episode.Idle; highlight = false; pause = Pause();
                 return;
             }
-            float m = 90 * scale, w = size.Width;
+            float m = 90 * scale, w = size.Width, x0 = cat.X;
             float start = dir == 1 ? -m : w + m, exit = dir == 1 ? w + m : -m, mid = w * midFrac;
             double t0 = ph == 0 ? 0 : ends[ph - 1], k = (time - t0) / (ends[ph] - t0);
             bool walking = ph == 0 || ph == ends.Length - 1;
@@ -120,7 +120,7 @@ namespace NekoSaver
             if (ep == Episode.SitBlock)
             {
                 if (ph >= 1 && ph <= 5) pose = ph == 2 ? Poses.Groom : Poses.Sit;
-                back = ph == 3 || ph == 4;
+                back = ph >= 2 && ph <= 4;   // 背中を向けて毛づくろいし、肩ごしに振り返る
                 look = ph == 4 ? 1 : 0;
                 highlight = ph == 4;
             }
@@ -152,7 +152,8 @@ namespace NekoSaver
             cat.Pose[P.PAW] = paw > 0 ? paw : cat.Pose[P.PAW];
             cat.SetBack(back, look);
             cat.Dir = dir; cat.Y = floorY; cat.Scale = scale;
-            cat.T += dt * (walking ? Math.Max(1, Math.Abs(exit - start) / 12 / (110 * scale)) : 1);
+            // 歩く間は、進んだ道のりに合わせて脚を動かす
+            cat.T += walking ? Math.Abs(cat.X - x0) / (46 * scale) : dt;
         }
 
         private static float Lerp(float a, float b, double k) { return a + (b - a) * (float)k; }
