@@ -51,15 +51,6 @@ namespace NekoSaver.Tests
             Assert.Empty(Zukan.Load(Neko.Temp("no_such_zukan.txt")).Met);
         }
 
-        private static int Pixels(Bitmap b, Rectangle r, Color c)
-        {
-            int n = 0;
-            for (int y = r.Top; y < r.Bottom; y++)
-                for (int x = r.Left; x < r.Right; x++)
-                    if (b.GetPixel(x, y).ToArgb() == c.ToArgb()) n++;
-            return n;
-        }
-
         [Fact]
         public void ZshotDrawsMetCoatsAndSilhouettesAndCshotWritesTheWindow()
         {
@@ -72,7 +63,7 @@ namespace NekoSaver.Tests
                     // 枠は 4 列で 198 ずつ、絵は各枠の上 150 px
                     Rectangle cell = new Rectangle(12 + i % 4 * 198, 56 + i / 4 * 218, 190, 150);
                     bool met = i == 1 || i == 4;
-                    Assert.True(met == Pixels(b, cell, Coat.All[i].Fur) > 100, "coat " + i);
+                    Assert.True(met == cell.Width * cell.Height - Neko.Ink(b, cell, Coat.All[i].Fur) > 100, "coat " + i);   // 毛の色の画素
                 }
             Assert.Equal(0, Neko.Run("/cshot \"" + cshot + "\""));
             Assert.True(File.Exists(cshot));
