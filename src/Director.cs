@@ -27,12 +27,13 @@ namespace NekoSaver
         private Episode ep = Episode.Idle, lastEp = Episode.Idle;
         private double time, pause, nextKey;
         private int dir = 1, row, rows = 1, pressed = -1;
-        private float midFrac, scale, floorY, rh, kw;
+        private float midFrac, scale, floorY, rh, kw, top, kbY;   // top は表の最初の行、kbY はキーボードの上の端
         private bool highlight;
         private PointF cursor, dart;
         private readonly string[] cells = new string[200];
         private Size size;
-        private Font font, zfont;
+        private Font font;
+        private readonly Font zfont = new Font("Yu Gothic UI", 16, FontStyle.Bold, GraphicsUnit.Pixel);
 
         public Director(int seed, Settings st)
         {
@@ -71,12 +72,13 @@ namespace NekoSaver
             scale = s.Height / 720f * 1.5f * k[Math.Max(0, Math.Min(2, st.Size))];
             rh = Math.Max(4, s.Height / 28f);
             kw = s.Height * 0.085f;
-            floorY = s.Height - s.Height * 0.14f * 0.6f;
-            rows = Math.Max(1, Math.Min(cells.Length, (int)((s.Height * 0.86f - rh * 2.6f) / rh)));
+            top = rh * 2.6f;
+            kbY = s.Height * 0.86f;
+            floorY = kbY + (s.Height - kbY) * 0.4f;
+            rows = Math.Max(1, Math.Min(cells.Length, (int)((kbY - top) / rh)));
             row %= rows;
-            if (font != null) { font.Dispose(); zfont.Dispose(); }
+            if (font != null) font.Dispose();
             font = new Font("Yu Gothic UI", rh * 0.55f, GraphicsUnit.Pixel);
-            zfont = new Font("Yu Gothic UI", 16, FontStyle.Bold, GraphicsUnit.Pixel);
         }
 
         public void Update(double dt, Size size)
@@ -173,7 +175,7 @@ namespace NekoSaver
         {
             if (size != this.size) Layout(size);
             int w = size.Width, h = size.Height;
-            float top = rh * 2.6f, hw = rh * 1.6f, cw = rh * 3.6f, kbY = h - h * 0.14f;
+            float hw = rh * 1.6f, cw = rh * 3.6f;
             g.SmoothingMode = SmoothingMode.None;
             g.Clear(Color.White);
             using (SolidBrush bar = new SolidBrush(Color.FromArgb(33, 115, 70)), head = new SolidBrush(Color.FromArgb(238, 238, 238)))
@@ -233,7 +235,8 @@ namespace NekoSaver
 
         public void Dispose()
         {
-            if (font != null) { font.Dispose(); zfont.Dispose(); font = null; }
+            if (font != null) { font.Dispose(); font = null; }
+            zfont.Dispose();
         }
     }
 }
