@@ -11,11 +11,7 @@ namespace NekoSaver
         public const int HX = 5;    // head center
         public const int HY = 6;
         public const int HR = 7;    // head radius
-        /// <summary>
-        /// T0X through T3Y hold the four leg origins as X then Y pairs, so leg k uses slots 18+2k
-        /// and 19+2k.
-        /// </summary>
-        public const int HF = 8;
+        public const int HF = 8;    // how far the face turns to the viewer
         public const int HROT = 9;  // head rotation (deg)
         public const int MOUTH = 10;
         public const int EYES = 11;
@@ -25,7 +21,11 @@ namespace NekoSaver
         public const int PAW = 15;
         public const int STRIDE = 16;
         public const int BOB = 17;
-        public const int T0X = 18;  // four leg origins
+        /// <summary>
+        /// T0X through T3Y hold the four leg origins as X then Y pairs, so leg k uses slots 18+2k
+        /// and 19+2k.
+        /// </summary>
+        public const int T0X = 18;
         public const int T0Y = 19;
         public const int T1X = 20;
         public const int T1Y = 21;
