@@ -63,37 +63,37 @@ namespace NekoSaver
 
             // With no arguments the mode is "/c", which opens the settings window through the
             // final else branch.
-            string mode0 = args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "/c";
+            string mode = args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "/c";
             string rest = null;
             // Accepts both "/p 1234" and "/p:1234". The text after the colon takes priority over a
             // second argument.
-            int colon = mode0.IndexOf(':');
-            if (colon > 0) { rest = mode0.Substring(colon + 1); mode0 = mode0.Substring(0, colon); }
+            int colon = mode.IndexOf(':');
+            if (colon > 0) { rest = mode.Substring(colon + 1); mode = mode.Substring(0, colon); }
             else if (args.Length > 1) rest = args[1];
             Settings st = Settings.Load();
 
-            if (mode0 == "/s")
+            if (mode == "/s")
             {
                 // Mode が 0 なら3D版を起こし、起こせない・すぐ失敗した時は2D版に落ちる。
                 if (st.Mode != 0 || !Run3D(st)) RunFullScreen(st);
             }
-            else if (mode0 == "/p")
+            else if (mode == "/p")
             {
                 long h;
                 // The preview needs a numeric parent window handle. A missing or non-numeric
                 // handle makes it exit without showing anything.
                 if (rest != null && long.TryParse(rest, out h)) RunPreview(new IntPtr(h), st);
             }
-            else if (mode0 == "/w") Application.Run(new SaverForm(Rectangle.Empty, SaverMode.Window, IntPtr.Zero, st, Environment.TickCount));
-            else if (mode0 == "/snap") Snapshot(rest ?? "neko_snapshot.png");
-            else if (mode0 == "/sim") Simulate(rest ?? "neko_sim.png");
-            else if (mode0 == "/episodes") EpisodeSheet(rest ?? "neko_episodes.png");
-            else if (mode0 == "/poses") PoseSheet(rest ?? "neko_poses.png");
-            else if (mode0 == "/cshot") SettingsShot(rest ?? "neko_settings.png");
-            else if (mode0 == "/zshot") ZukanShot(rest ?? "neko_zukan.png", args.Length > 2 ? args[2] : Zukan.FilePath);
-            else if (mode0 == "/perf") Perf(rest ?? "neko_perf.txt");
-            else if (mode0 == "/selftest") SelfTest(rest ?? "neko_selftest.txt");
-            else if (mode0 == "/deskcompose")
+            else if (mode == "/w") Application.Run(new SaverForm(Rectangle.Empty, SaverMode.Window, IntPtr.Zero, st, Environment.TickCount));
+            else if (mode == "/snap") Snapshot(rest ?? "neko_snapshot.png");
+            else if (mode == "/sim") Simulate(rest ?? "neko_sim.png");
+            else if (mode == "/episodes") EpisodeSheet(rest ?? "neko_episodes.png");
+            else if (mode == "/poses") PoseSheet(rest ?? "neko_poses.png");
+            else if (mode == "/cshot") SettingsShot(rest ?? "neko_settings.png");
+            else if (mode == "/zshot") ZukanShot(rest ?? "neko_zukan.png", args.Length > 2 ? args[2] : Zukan.FilePath);
+            else if (mode == "/perf") Perf(rest ?? "neko_perf.txt");
+            else if (mode == "/selftest") SelfTest(rest ?? "neko_selftest.txt");
+            else if (mode == "/deskcompose")
             {
                 // 既定のデスクトップを合成して保存する（別スレッドで）。
                 string outPath = rest ?? "neko_desk_compose.png";
@@ -102,14 +102,14 @@ namespace NekoSaver
                 Thread ct = new Thread(delegate() { ComposeDesk(false, outPath); });
                 ct.Start(); ct.Join();
             }
-            else if (mode0 == "/deskshot")
+            else if (mode == "/deskshot")
             {
                 // 画面を撮ってぼかした画像と、結果のテキストを書き出す。
                 string dp = CaptureDesk(true, rest ?? "neko_desk.png");
                 File.WriteAllText((rest ?? "neko_desk.png") + ".txt", (dp == null ? "NG" : "OK") + " "
                     + Screen.PrimaryScreen.Bounds);
             }
-            else if (mode0 == "/a") { /* 何もしない */ }
+            else if (mode == "/a") { /* 何もしない */ }
             else Application.Run(new SettingsForm(st));
         }
 
@@ -680,11 +680,11 @@ namespace NekoSaver
                     {
                         float x = 110 + 230 * c, y = p * 190 + 190 - 20;
                         sg.DrawLine(floor, x + 8, y, x + 230 - 8, y);
-                        Cat t = Cat.Demo(x + 115 - 10, y, 1, c, 1.3, poses[p], 0.6);
+                        Cat cat = Cat.Demo(x + 115 - 10, y, 1, c, 1.3, poses[p], 0.6);
                         // Rows 7 and 8 reuse the Sit pose drawn from behind. Row 8 uses the second
                         // SetBack value.
-                        if (p >= 7) t.SetBack(true, p == 8 ? 1 : 0);   // 後ろ姿・振り返る
-                        t.Draw(sg, f2);
+                        if (p >= 7) cat.SetBack(true, p == 8 ? 1 : 0);   // 後ろ姿・振り返る
+                        cat.Draw(sg, f2);
                     }
                 }
                 sheet.Save(path, ImageFormat.Png);
