@@ -185,7 +185,7 @@ namespace NekoSaver
                 g.FillRectangle(bar, 0, 0, w, rh);
                 g.DrawString("表計算 - Book1", font, Brushes.White, rh * 0.3f, rh * 0.15f);
                 g.FillRectangle(head, 0, rh * 1.6f, w, rh);
-                g.FillRectangle(head, 0, top - rh * 0.0f, hw, h);
+                g.FillRectangle(head, 0, top, hw, h);
                 g.DrawString("B" + (row + 1) + "   " + cells[row], font, Brushes.Black, rh * 0.3f, rh * 1.15f);
                 for (int c = 0; hw + c * cw < w; c++)
                 {

@@ -232,7 +232,7 @@ namespace NekoSaver
             else
             {
                 // ぼかしは幅160に縮めて作る。
-                int w = 160, h = Math.Max(1, full.Height * 160 / Math.Max(1, full.Width));
+                int w = 160, h = Math.Max(1, full.Height * w / Math.Max(1, full.Width));
                 using (Bitmap b = new Bitmap(w, h, PixelFormat.Format32bppArgb))
                 {
                     using (Graphics g = Graphics.FromImage(b))
@@ -514,7 +514,7 @@ namespace NekoSaver
             }
             // A non-zero exit within 5 seconds counts as a failed start and returns false, so Main
             // falls back to the 2D saver. A non-zero exit after that counts as a normal end.
-            if (proc.ExitCode != 0) return !((DateTime.UtcNow - started).TotalSeconds < 5);   // すぐ失敗したら2D版へ
+            if (proc.ExitCode != 0) return (DateTime.UtcNow - started).TotalSeconds >= 5;   // すぐ失敗したら2D版へ
             return true;
         }
 
